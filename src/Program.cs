@@ -113,9 +113,9 @@ namespace MakeBig
 						break;
 					}				
 				}
-				// Paths are stored lower-cased; this is also the form used to open the file and to
-				// strip the base directory later.
-				if (!excluded)lumpy.Files.Add(fileInfo.FullName.ToLower());
+				// Paths are stored as they are, so the file can be opened; Lumpy lower-cases the
+				// name it writes into the archive.
+				if (!excluded)lumpy.Files.Add(fileInfo.FullName);
 			}
 		
 		}
