@@ -72,7 +72,7 @@ namespace MakeBig
 			GetDirectories(di, lumpy);
 			
 
-			if (arguments.Verbose)
+			if ((!arguments.Silent) && (arguments.Verbose))
 			{
 				Console.WriteLine(string.Format("Big File: {0}", arguments.Filename));
 				Console.WriteLine(string.Format("Base Dir: {0}", arguments.BaseDirectory));
