@@ -53,7 +53,7 @@ namespace MakeBig
 					writer.WriteBookmark("offset." + file, typeof(uint));
 					writer.WriteBookmark("size." + file, typeof(uint));
 					// Write included file name into header
-					filename = file.Substring(m_BaseDirectory.Length+1).ToLower().Replace("/", @"\");
+					filename = Path.GetRelativePath(m_BaseDirectory, file).ToLower().Replace("/", @"\");
 					writer.Write(filename.ToCharArray());
 					writer.Write('\0');
 					if (m_Verbose)

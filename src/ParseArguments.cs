@@ -55,8 +55,8 @@ namespace MakeBig
 						}
 						else if (!arg.StartsWith("-"))
 						{
-							// Lumpy cuts BaseDirectory.Length+1 characters off each file's full path
-							// to name it, so keep the full path without a trailing separator.
+							// Kept as a full path without a trailing separator; Lumpy names each
+							// file by its path relative to it.
 							m_BaseDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(arg));
 						}
 						else
