@@ -101,7 +101,7 @@ namespace MakeBig
 				// Byte swap, e.g. 0x11223344 becomes 0x44332211.
 				UInt32 nvalue = ((value & 0xff) << 24) + ((value & 0xff00) << 8) +
 					((value & 0xff0000) >> 8) + ((value & 0xff000000) >> 24);
-				outputWriter.Write((UInt32)nvalue);
+				outputWriter.Write(nvalue);
 			}
 			else
 				outputWriter.Write(value);

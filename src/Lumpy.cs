@@ -70,8 +70,6 @@ namespace MakeBig
 								
 				int filesAdded = 0;
 				int fileSize;
-				long offset;
-				int byteCount;
 				byte[] buffer;
 				foreach(string file in m_Files)
 				{
@@ -85,7 +83,7 @@ namespace MakeBig
 						// The shared buffer is reused across files and grows to twice the largest
 						// size seen so far.
 						buffer = RawDataBuffer(fileSize);
-						if ((byteCount = reader.Read(buffer,0,fileSize)) != fileSize)
+						if (reader.Read(buffer,0,fileSize) != fileSize)
 						{
 							throw new Exception(String.Format("Failed to read file {0}",file));
 						}
